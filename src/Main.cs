@@ -496,6 +496,57 @@ public partial class Main : Control
 		text.AddChild(wordmark);
 	}
 
+	private void BuildSettings()
+	{
+		_settings = new Control { Name = "SettingsOverlay", Visible = false };
+		AddChild(_settings);
+		_settings.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+		var shade = new ColorRect { Color = new Color(0, 0, 0, 0.45f) };
+		_settings.AddChild(shade);
+		shade.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+		var center = new CenterContainer();
+		_settings.AddChild(center);
+		center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+		_settingsPanel = new PanelContainer { Name = "SettingsPanel", CustomMinimumSize = new Vector2(380, 0) };
+		_settingsPanel.AddThemeStyleboxOverride("panel", LauncherTheme.PaperPanel());
+		center.AddChild(_settingsPanel);
+		var inner = new MarginContainer();
+		inner.AddThemeConstantOverride("margin_left", 24);
+		inner.AddThemeConstantOverride("margin_right", 24);
+		inner.AddThemeConstantOverride("margin_top", 16);
+		inner.AddThemeConstantOverride("margin_bottom", 20);
+		_settingsPanel.AddChild(inner);
+		var content = new VBoxContainer();
+		content.AddThemeConstantOverride("separation", 10);
+		inner.AddChild(content);
+		var header = new HBoxContainer();
+		content.AddChild(header);
+		var title = LocalizedLabel("Settings", 24);
+		title.ThemeTypeVariation = "DisplayLabel";
+		title.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+		header.AddChild(title);
+		_settingsClose = ChromeButton("SettingsCloseButton", "×", 23);
+		_settingsClose.Pressed += HideSettings;
+		header.AddChild(_settingsClose);
+		content.AddChild(LocalizedLabel("Language", 13));
+		_languageOption = new OptionButton { Name = "LanguageOption" };
+		_languageOption.AddItem("English");
+		_languageOption.AddItem("Español");
+		_languageOption.ItemSelected += index => ChangeLanguage(index == 1 ? "es" : "en", true);
+		content.AddChild(_languageOption);
+		_settingsNote = LauncherTheme.Label("", 11, LauncherTheme.Muted);
+		_settingsNote.Name = "SettingsNote";
+		_settingsNote.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+		content.AddChild(_settingsNote);
+		_buildLabel = LauncherTheme.Label("", 11, LauncherTheme.Muted);
+		_buildLabel.Name = "BuildLabel";
+		_buildLabel.Visible = _buildInfo != null;
+		content.AddChild(_buildLabel);
+		_settingsDone = new Button { Name = "SettingsDoneButton", CustomMinimumSize = new Vector2(0, 40) };
+		_settingsDone.Pressed += HideSettings;
+		content.AddChild(_settingsDone);
+	}
+
 	private static ColorRect ShaderBackground(string name, string shader) => new()
 	{
 		Name = name,

@@ -13,7 +13,7 @@ public sealed record LaunchRequest(LaunchTarget Target,string User,string Passwo
 public sealed class LauncherService
 {
     bool _localServerReady;
-    static LoginAuthService Authentication(LaunchTarget target)=>new(new LoginEndpoint(target,IPAddress.Parse(target==LaunchTarget.Local?"127.0.0.1":"203.0.113.10"),6900,6121,null,target==LaunchTarget.Local),null);
+    internal static LoginAuthService Authentication(LaunchTarget target,RememberedSessionStore? store=null)=>new(new LoginEndpoint(target,IPAddress.Parse(target==LaunchTarget.Local?"127.0.0.1":Environment.GetEnvironmentVariable("ALSANOR_LOGIN_ADDRESS") is {Length:>0} address?address:"203.0.113.10"),6900,6121,null,target==LaunchTarget.Local),store);
 
     public async Task RunAsync(LaunchRequest request,string clientRoot,string godotExecutable,Action<LaunchProgress>? progress=null,CancellationToken cancellationToken=default)
     {

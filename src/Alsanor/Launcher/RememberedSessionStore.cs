@@ -28,3 +28,8 @@ public sealed class AuthenticatedLogin: IDisposable {
  /// </summary>
  public override string ToString()=>"AuthenticatedLogin { [redacted] }";
 }
+
+public sealed class RememberedSessionStore : IDisposable
+{
+    public void Dispose() => throw new NotImplementedException();
+}

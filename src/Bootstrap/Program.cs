@@ -1,0 +1,3 @@
+using Alsanor.Launcher;
+
+return await GameBootstrap.RunAsync(args);
