@@ -1,0 +1,64 @@
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Text;
+
+namespace Alsanor.Launcher.Tests;
+
+/// <summary>Runs one of the project's programs as a user would: arguments, lines typed on its input, its output read back.</summary>
+sealed class Run : IDisposable
+{
+    public static readonly string Root = RootOf();
+    public static readonly string Host = Path.Combine(Root, "stubs/Godot/bin/Debug/net10.0/godot");
+    public static readonly string Stubs = Path.Combine(Root, "stubs/Services/bin/Debug/net10.0/alsanor-stubs");
+    readonly Process process;
+    readonly StringBuilder output = new();
+
+    public Run(string file, IEnumerable<string> arguments, IDictionary<string, string>? environment = null)
+    {
+        var info = new ProcessStartInfo(file)
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            RedirectStandardError = true, WorkingDirectory = Root
+        };
+        foreach (var argument in arguments) info.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) info.Environment[name] = value;
+        process = new Process { StartInfo = info };
+        process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
+        process.ErrorDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Output { get { lock (output) return output.ToString(); } }
+
+    public void Send(string line) => process.StandardInput.WriteLine(line);
+
+    /// <summary>Waits until the output holds the text; fails with all output so far.</summary>
+    public async Task WaitFor(string text, int seconds = 60)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!Output.Contains(text, StringComparison.Ordinal))
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException($"No \"{text}\" in:\n{Output}");
+            await Task.Delay(50);
+        }
+    }
+
+    public async Task<int> Exit(int seconds = 60)
+    {
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
+        try { await process.WaitForExitAsync(deadline.Token); }
+        catch (OperationCanceledException) { throw new TimeoutException("Still running:\n" + Output); }
+        process.WaitForExit();
+        return process.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        try { if (!process.HasExited) process.Kill(true); } catch (InvalidOperationException) { }
+        process.Dispose();
+    }
+
+    static string RootOf([CallerFilePath] string file = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, ".."));
+}
