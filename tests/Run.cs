@@ -2,6 +2,9 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Text;
 
+// The programs share fixed ports and files, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Alsanor.Launcher.Tests;
 
 /// <summary>Runs one of the project's programs as a user would: arguments, lines typed on its input, its output read back.</summary>
