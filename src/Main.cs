@@ -101,7 +101,7 @@ public partial class Main : Control
 				&& revision.GetString() is { Length: 40 } sourceRevision) _buildInfo = (displayVersion, buildSequence, sourceRevision[..12]);
 		}
 		catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
-			or InvalidOperationException or ArgumentException) { _missingStandaloneConfig = true; }
+			or InvalidDataException or InvalidOperationException or ArgumentException) { _missingStandaloneConfig = true; }
 		else if (editor)
 		{
 			var selected = Option(args, "--target");

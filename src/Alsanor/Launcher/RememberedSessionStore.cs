@@ -29,7 +29,38 @@ public sealed class AuthenticatedLogin: IDisposable {
  public override string ToString()=>"AuthenticatedLogin { [redacted] }";
 }
 
+/// <summary>
+/// The remembered account and its 32-byte session token, in memory only; the token is zeroed when
+/// the store is cleared or disposed.
+/// </summary>
 public sealed class RememberedSessionStore : IDisposable
 {
-    public void Dispose() => throw new NotImplementedException();
+    readonly byte[] token = new byte[32];
+    RememberedAccount? account;
+
+    public RememberedAccount? Account { get { lock (token) return account; } }
+
+    internal void Set(RememberedAccount remembered, ReadOnlySpan<byte> sessionToken)
+    {
+        if (sessionToken.Length != token.Length) throw new ArgumentException("Invalid session token.", nameof(sessionToken));
+        lock (token) { sessionToken.CopyTo(token); account = remembered; }
+    }
+
+    /// <summary>Copies the token into <paramref name="destination"/>; false when nothing is remembered.</summary>
+    internal bool TryCopyToken(Span<byte> destination)
+    {
+        lock (token)
+        {
+            if (account is null) return false;
+            token.CopyTo(destination);
+            return true;
+        }
+    }
+
+    public void Clear()
+    {
+        lock (token) { CryptographicOperations.ZeroMemory(token); account = null; }
+    }
+
+    public void Dispose() => Clear();
 }
