@@ -31,11 +31,13 @@ public sealed class StandaloneService(string runtimeDirectory, Uri releaseEndpoi
     public string? Installation { get; private set; }
     public bool UpdateAvailable { get; private set; }
 
+    /// <summary>The production login server, with this service's remembered session.</summary>
+    LoginAuthService Login => LauncherService.Authentication(LaunchTarget.Production, store);
+
     /// <summary>Signs in and remembers the session; the game is later started by resuming it.</summary>
     public async Task SignInAsync(string account, string password, CancellationToken cancellationToken)
     {
-        using var login = await LauncherService.Authentication(LaunchTarget.Production, store)
-            .SignInAsync(account, password, true, cancellationToken).ConfigureAwait(false);
+        using var login = await Login.SignInAsync(account, password, true, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task CheckForUpdateAsync(CancellationToken cancellationToken)
@@ -109,19 +111,14 @@ public sealed class StandaloneService(string runtimeDirectory, Uri releaseEndpoi
         var bootstrap = Path.Combine(runtimeDirectory, OperatingSystem.IsWindows() ? "Alsanor.Bootstrap.exe" : "Alsanor.Bootstrap");
         await GameBootstrap.PrepareExportedAsync(installation, Path.Combine(installation, installed.Executable), bootstrap, async token =>
         {
-            using var login = await LauncherService.Authentication(LaunchTarget.Production, store)
-                .ResumeAsync(token).ConfigureAwait(false);
+            using var login = await Login.ResumeAsync(token).ConfigureAwait(false);
             return new GameSession(LaunchTarget.Production, login.AccountId, login.LoginId1, login.LoginId2, login.Sex,
                 login.CharacterPort, login.CharacterProof.ToArray(), language);
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Revokes the session at the server; the local copy is forgotten whatever the answer.</summary>
-    public async Task<bool> LogoutAsync(CancellationToken cancellationToken)
-    {
-        try { return await LauncherService.Authentication(LaunchTarget.Production, store).RevokeAsync(cancellationToken).ConfigureAwait(false); }
-        finally { store.Clear(); }
-    }
+    /// <summary>Revokes the session at the server; RevokeAsync forgets the local copy whatever the answer.</summary>
+    public Task<bool> LogoutAsync(CancellationToken cancellationToken) => Login.RevokeAsync(cancellationToken);
 
     public void Dispose()
     {
