@@ -48,6 +48,30 @@ sealed class Run : IDisposable
         }
     }
 
+    /// <summary>
+    /// Waits until the launcher's sign-in button takes a press (a Local start readies its server
+    /// first, an installed launcher checks for its own update first).
+    /// </summary>
+    public async Task Idle()
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(300))
+        {
+            Send("show");
+            await Task.Delay(100);
+            if (Output.Split('\n').LastOrDefault(line => line.StartsWith("SignInButton ")) is { } button && !button.Contains(" disabled"))
+                return;
+        }
+        throw new TimeoutException("The launcher did not get idle:\n" + Output);
+    }
+
+    /// <summary>The game stand-in's log once it holds a whole line; the bootstrap starts the game only once the launcher has exited.</summary>
+    public static async Task<string> GameLine(string log)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
+            if (File.Exists(log) && File.ReadAllText(log) is { Length: > 0 } text && text.EndsWith('\n')) return text;
+        throw new TimeoutException("The game wrote no session line.");
+    }
+
     public async Task<int> Exit(int seconds = 60)
     {
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));

@@ -36,10 +36,10 @@ public sealed class SignInTests : IDisposable
         var launcher = Launcher("--target", "local");
         await SignIn(launcher, "correct horse", remember: true);
         Assert.Equal(0, await launcher.Exit());
-        Assert.Matches(@"^Local [1-9][0-9]* es 32$", await GameLine());
+        Assert.Matches(@"^Local [1-9][0-9]* es 32$", await Run.GameLine(Path.Combine(Client, "game-sessions.log")));
 
         var next = Launcher("--target", "local");
-        await Idle(next);
+        await next.Idle();
         Assert.Contains("AccountInput LineEdit \"tester\"", next.Output);
     }
 
@@ -50,7 +50,7 @@ public sealed class SignInTests : IDisposable
         var launcher = Launcher();
         await SignIn(launcher, "correct horse");
         Assert.Equal(0, await launcher.Exit());
-        Assert.Matches(@"^Production [1-9][0-9]* es 32$", await GameLine());
+        Assert.Matches(@"^Production [1-9][0-9]* es 32$", await Run.GameLine(Path.Combine(Client, "game-sessions.log")));
     }
 
     [Theory]
@@ -108,33 +108,11 @@ public sealed class SignInTests : IDisposable
 
     static async Task SignIn(Run launcher, string password, bool remember = false)
     {
-        await Idle(launcher);
+        await launcher.Idle();
         launcher.Send("type AccountInput tester");
         launcher.Send($"type PasswordInput {password}");
         if (remember) launcher.Send("press RememberAccount");
         launcher.Send("press SignInButton");
-    }
-
-    /// <summary>Waits until the sign-in button takes a press (a Local start first readies its server).</summary>
-    static async Task Idle(Run launcher)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(300))
-        {
-            launcher.Send("show");
-            await Task.Delay(100);
-            if (launcher.Output.Split('\n').LastOrDefault(line => line.StartsWith("SignInButton ")) is { } button && !button.Contains(" disabled"))
-                return;
-        }
-        throw new TimeoutException("The launcher did not get idle:\n" + launcher.Output);
-    }
-
-    /// <summary>The game stand-in's line; the bootstrap starts the game only once the launcher has exited.</summary>
-    async Task<string> GameLine()
-    {
-        var log = Path.Combine(Client, "game-sessions.log");
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(100))
-            if (File.Exists(log) && File.ReadAllText(log) is { Length: > 0 } text && text.EndsWith('\n')) return text.TrimEnd('\n');
-        throw new TimeoutException("The game wrote no session line.");
     }
 
     string UntrustedCertificate()

@@ -81,14 +81,8 @@ public sealed class StandaloneTests : IDisposable
     {
         if (!File.Exists(Path.Combine(Install, "Alsanor"))) await Script("install-launcher.sh", Install, endpoint.ToString(), build.ToString());
         var launcher = Start(Path.Combine(Install, "runtime/godot"));
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(300))
-        {
-            launcher.Send("show");
-            await Task.Delay(100);
-            if (launcher.Output.Split('\n').LastOrDefault(line => line.StartsWith("SignInButton ")) is { } button && !button.Contains(" disabled"))
-                return launcher;
-        }
-        throw new TimeoutException("The launcher did not get idle:\n" + launcher.Output);
+        await launcher.Idle();
+        return launcher;
     }
 
     static void SignIn(Run launcher)
@@ -131,10 +125,7 @@ public sealed class StandaloneTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Game, "release.json")));
         launcher.Send("press SignInButton");
         Assert.Equal(0, await launcher.Exit());
-        var log = Path.Combine(Game, "game-sessions.log");
-        for (var deadline = DateTime.UtcNow.AddSeconds(30); !File.Exists(log) || !File.ReadAllText(log).EndsWith('\n'); await Task.Delay(100))
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The game wrote no session line.");
-        Assert.Matches(@"^Production [1-9][0-9]* en 32\n$", File.ReadAllText(log));
+        Assert.Matches(@"^Production [1-9][0-9]* en 32\n$", await Run.GameLine(Path.Combine(Game, "game-sessions.log")));
     }
 
     [Fact]
