@@ -67,9 +67,10 @@ public sealed class LauncherService
         var errors=process.StandardError.BaseStream.CopyToAsync(Console.OpenStandardError(),timeout.Token);
         // Once the process exits, the output copies get two seconds to drain, and a copy that is
         // cut short is ignored.
-        try{await process.WaitForExitAsync(timeout.Token);timeout.Cancel();try{await Task.WhenAll(output,errors).WaitAsync(TimeSpan.FromSeconds(2));}
+        try{await process.WaitForExitAsync(timeout.Token);try{await Task.WhenAll(output,errors).WaitAsync(TimeSpan.FromSeconds(2));}
         catch(OperationCanceledException){}
-        catch(TimeoutException){}}
+        catch(TimeoutException){}
+        finally{timeout.Cancel();}}
         catch{try{if(!process.HasExited)process.Kill(true);}catch(InvalidOperationException){}throw;}
         // A non-zero exit code means the server did not start.
         if(process.ExitCode!=0)throw new InvalidOperationException();
