@@ -13,6 +13,13 @@ sealed class Run : IDisposable
     public static readonly string Root = RootOf();
     public static readonly string Host = Path.Combine(Root, "stubs/Godot/bin/Debug/net10.0/godot");
     public static readonly string Stubs = Path.Combine(Root, "stubs/Services/bin/Debug/net10.0/alsanor-stubs");
+    // The login server stand-in's options for the certificate that stubs/trust-certificate.sh made and
+    // put into the system trust store (run by .ci/run).
+    public static readonly string[] TrustedCertificate =
+    [
+        "--cert", Path.Combine(Path.GetTempPath(), "alsanor-trusted-cert/cert.pem"),
+        "--key", Path.Combine(Path.GetTempPath(), "alsanor-trusted-cert/key.pem")
+    ];
     readonly Process process;
     readonly StringBuilder output = new();
 

@@ -11,8 +11,6 @@ namespace Alsanor.Launcher.Tests;
 /// </summary>
 public sealed class SignInTests : IDisposable
 {
-    // Made and put into the system trust store by stubs/trust-certificate.sh (run by .ci/run).
-    static readonly string Trusted = Path.Combine(Path.GetTempPath(), "alsanor-trusted-cert");
     readonly string dir = Directory.CreateTempSubdirectory("alsanor-signin-").FullName;
     readonly List<Run> runs = [];
     string Client => Path.Combine(dir, "client");
@@ -46,7 +44,7 @@ public sealed class SignInTests : IDisposable
     [Fact]
     public async Task ProductionSignInOverTls()
     {
-        await Server("--cert", Path.Combine(Trusted, "cert.pem"), "--key", Path.Combine(Trusted, "key.pem"));
+        await Server(Run.TrustedCertificate);
         var launcher = Launcher();
         await SignIn(launcher, "correct horse");
         Assert.Equal(0, await launcher.Exit());

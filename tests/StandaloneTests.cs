@@ -12,7 +12,6 @@ namespace Alsanor.Launcher.Tests;
 /// </summary>
 public sealed class StandaloneTests : IDisposable
 {
-    static readonly string Certificates = Path.Combine(Path.GetTempPath(), "alsanor-trusted-cert");
     readonly string temp = Directory.CreateTempSubdirectory("alsanor-standalone-").FullName;
     readonly List<Run> runs = [];
     string Release => Path.Combine(temp, "release");
@@ -62,8 +61,7 @@ public sealed class StandaloneTests : IDisposable
     {
         var accounts = Path.Combine(temp, "accounts.txt");
         File.WriteAllText(accounts, "hero:secret\n");
-        var server = Start(Run.Stubs, "login-server", "--accounts", accounts,
-            "--cert", Path.Combine(Certificates, "cert.pem"), "--key", Path.Combine(Certificates, "key.pem"));
+        var server = Start(Run.Stubs, ["login-server", "--accounts", accounts, .. Run.TrustedCertificate]);
         await server.WaitFor("listening");
         return server;
     }
