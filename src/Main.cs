@@ -77,11 +77,11 @@ public partial class Main : Control
 			_language = requestedLanguage;
 		}
 		var editor = OS.HasFeature("editor");
-		var base_ = Path.GetDirectoryName(OS.GetExecutablePath());
-		var configuration = Path.Combine(base_, "launcher-config.json");
+		var runtimeDirectory = Path.GetDirectoryName(OS.GetExecutablePath());
+		var configuration = Path.Combine(runtimeDirectory, "launcher-config.json");
 		if (OperatingSystem.IsMacOS() && !File.Exists(configuration))
 		{
-			configuration = Path.Combine(base_, "../Resources/launcher-config.json");
+			configuration = Path.Combine(runtimeDirectory, "../Resources/launcher-config.json");
 		}
 		// The config file decides standalone mode. A file that is present but unreadable or
 		// malformed disables sign-in with ConfigurationFailed, the same as a missing file outside
@@ -92,7 +92,7 @@ public partial class Main : Control
 			if (!document.RootElement.TryGetProperty("releaseEndpoint", out var endpoint)
 				|| endpoint.ValueKind != JsonValueKind.String
 				|| !Uri.TryCreate(endpoint.GetString(), UriKind.Absolute, out var endpointUrl)) throw new InvalidDataException("Invalid launcher configuration.");
-			_standalone = new StandaloneService(base_, endpointUrl);
+			_standalone = new StandaloneService(runtimeDirectory, endpointUrl);
 			if (document.RootElement.TryGetProperty("displayVersion", out var version)
 				&& version.GetString() is { } displayVersion
 				&& document.RootElement.TryGetProperty("buildSequence", out var sequence)
@@ -142,7 +142,7 @@ public partial class Main : Control
 		else if (_standalone != null)
 		{
 			if (_buildInfo is { } info)
-				RefreshWindowsRegistration(base_, $"Prerelease {info.Version} (build {info.Sequence:00})");
+				RefreshWindowsRegistration(runtimeDirectory, $"Prerelease {info.Version} (build {info.Sequence:00})");
 			_ = CheckLauncherUpdateAsync();
 		}
 		else if (!_missingStandaloneConfig && _target == LaunchTarget.Local)
