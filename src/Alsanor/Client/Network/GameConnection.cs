@@ -120,7 +120,7 @@ internal static class AlsanorTransport
         // (8-11), all little-endian.
         var buffer = new byte[12 + payload.Length];
         "KATA"u8.CopyTo(buffer);
-        buffer[4] = 2; buffer[5] = (byte)stage;
+        buffer[4] = AlsanorMessages.ProtocolMajor; buffer[5] = (byte)stage;
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(6), id);
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(8), (uint)payload.Length);
         payload.CopyTo(buffer.AsSpan(12));
@@ -142,7 +142,7 @@ internal static class AlsanorTransport
     {
         var header = new byte[12];
         await stream.ReadExactlyAsync(header, ct);
-        if (!header.AsSpan(0, 4).SequenceEqual("KATA"u8) || header[4] != 2 || header[5] != (byte)stage)
+        if (!header.AsSpan(0, 4).SequenceEqual("KATA"u8) || header[4] != AlsanorMessages.ProtocolMajor || header[5] != (byte)stage)
             throw new InvalidDataException("Invalid Alsanor header.");
         ushort id = BinaryPrimitives.ReadUInt16LittleEndian(header.AsSpan(6));
         uint size = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(8));
@@ -186,7 +186,7 @@ internal static class AlsanorTransport
         rawPayload.CopyTo(packet, message.HeaderSize);
         // The wire copy is cleared once copied into the packet, so payload bytes are not left in a
         // second buffer.
-        System.Security.Cryptography.CryptographicOperations.ZeroMemory(rawPayload);
+        CryptographicOperations.ZeroMemory(rawPayload);
         return packet;
     }
 
