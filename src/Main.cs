@@ -889,15 +889,12 @@ public partial class Main : Control
 		catch (Exception) { if (_target == LaunchTarget.Local) _service.InvalidateLocalServer(); error = "ConnectionFailed"; }
 		finally
 		{
-			// The finally block copies the results into locals before enqueueing, so the closure
-			// sees the values as they were when the session ended.
-			var result = error; var wasCanceled = canceled;
 			_updates.Enqueue(() =>
 			{
 				if (_session != session) return;
 				_session = null;
 				session.Dispose();
-				var succeeded = result == null && !wasCanceled;
+				var succeeded = error == null && !canceled;
 				if (succeeded && _remember.ButtonPressed) SaveAccountPreference(_account.Text.Trim());
 				// A successful non-standalone session ends the launcher, as does a pending close.
 				if (_quitAfterSession || succeeded) { GetTree().Quit(); return; }
@@ -906,9 +903,9 @@ public partial class Main : Control
 				if (GetWindow().Mode == Window.ModeEnum.Minimized) GetWindow().Mode = Window.ModeEnum.Windowed;
 				GetWindow().Show();
 				SetBusy(false);
-				_failed = result != null;
+				_failed = error != null;
 				_submit.Text = L(_failed ? "Retry" : "SignIn");
-				SetStatus(result ?? "Canceled", _failed);
+				SetStatus(error ?? "Canceled", _failed);
 				if (_settings.Visible) _languageOption.GrabFocus();
 				else _password.GrabFocus();
 			});
