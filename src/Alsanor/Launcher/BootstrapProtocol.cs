@@ -19,13 +19,6 @@ namespace Alsanor.Launcher;
 internal sealed record BootstrapEnvelope(string ClientRoot, string Executable, GameSession Session)
 {
     public override string ToString() => "BootstrapEnvelope { Authorization = [redacted] }";
-
-    public void Deconstruct(out string ClientRoot, out string Executable, out GameSession Session)
-    {
-        ClientRoot = this.ClientRoot;
-        Executable = this.Executable;
-        Session = this.Session;
-    }
 }
 
 /// <summary>Two-phase private-pipe handoff. No bearer bytes touch the command line or environment.</summary>
